@@ -44,6 +44,8 @@ namespace cdrtool
             {
                 HttpClientInitializer = credential,
                 ApplicationName = ApplicationName,
+                // Absent, the library's own default (Google) stands.
+                BaseUri = System.Configuration.ConfigurationManager.AppSettings["GmailUrl"],
             });
 
             // Taken after authorization so only mail arriving from now on matches; the after:
