@@ -18,6 +18,7 @@ namespace cdrtool
         private static SftpClient CreateClient(string host, int port, string username, string password)
         {
             var client = new SftpClient(host, port, username, password);
+            client.HostKeyReceived += CheckHostKey;
 
             // CRITICAL: Set both keepalive and timeouts
             client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(15);
@@ -25,6 +26,16 @@ namespace cdrtool
             client.KeepAliveInterval = TimeSpan.FromSeconds(10);
 
             return client;
+        }
+
+        /// <summary>
+        /// The server is trusted only when its host key's SHA256 fingerprint, as ssh-keygen -l
+        /// prints it, is the one given with -skey; the fingerprint of a refused key is logged.
+        /// </summary>
+        private static void CheckHostKey(object sender, HostKeyEventArgs e)
+        {
+            e.CanTrust = "SHA256:" + e.FingerPrintSHA256 == cdrtool.ssh_hostkey;
+            if (!e.CanTrust) Logger.Log(0, "  host key SHA256:{0} is not the -skey fingerprint", e.FingerPrintSHA256);
         }
 
 
@@ -100,6 +111,7 @@ namespace cdrtool
                     var task = Task.Run(() =>
                     {
                         client = new SftpClient(connectionInfo);
+                        client.HostKeyReceived += CheckHostKey;
                         // 30 s per handshake step sits well below the outer timeout, so most
                         // failures surface as exceptions rather than as a timed-out Wait.
                         client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(30);
@@ -114,9 +126,11 @@ namespace cdrtool
 
                     if (!finished)
                     {
-                        // client can still be null if the task had not constructed it yet;
-                        // disposing releases the socket of the stalled attempt.
+                        // client can still be null if the task had not constructed it yet, or it
+                        // may connect later; disposing it now and again once the task ends
+                        // releases the socket of the stalled attempt.
                         try { client?.Dispose(); } catch { }
+                        task.ContinueWith(t => { try { client?.Dispose(); } catch { } });
                     }
                     else
                     {
@@ -185,15 +199,15 @@ namespace cdrtool
                         // Percentage of bytes sent, e.g. 512 KB of 2 MB logs 25.
                         Logger.Log(5, $"Uploaded {(uploaded / (double)ms.Length) * 100}% of the file.");
                     });
+                    // Logged only when UploadFile returned. The size uses integer division, e.g. 2
+                    // 500 000 bytes logs 2441KB.
+                    Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
                 }
                 catch (Renci.SshNet.Common.SshException ex)
                 {
                     Logger.Log(0, " SSH upload Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
                 }
 
-                // Logged even when UploadFile threw above. The size uses integer division, e.g. 2
-                // 500 000 bytes logs 2441KB.
-                Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
                 // Disconnect from the SFTP server
                 client.Disconnect();
                 Logger.Log(" SSH Disconnected");
@@ -252,6 +266,8 @@ namespace cdrtool
 
                         try
                         {
+                            // A retry sends the whole stream again, not the rest of a broken one.
+                            ms.Position = 0;
                             client.UploadFile(ms, filename, delegate (ulong uploaded)
                             {
                                 Logger.Log(5, $"Uploaded {(uploaded / (double)ms.Length) * 100}% of the file.");
@@ -260,6 +276,7 @@ namespace cdrtool
                         catch (Renci.SshNet.Common.SshException ex)
                         {
                             Logger.Log(0, " SSH upload Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
+                            throw;
                         }
 
                         Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
@@ -300,6 +317,7 @@ namespace cdrtool
             {
                 using (var client = new SftpClient(host, port, username, password))
                 {
+                    client.HostKeyReceived += CheckHostKey;
                     // -------------------------
                     // Timeout configuration ONLY
                     // -------------------------
@@ -325,7 +343,7 @@ namespace cdrtool
                         }
                     } while (connectionCount < 10 && !client.IsConnected);
 
-                    if (connectionCount >= 10)
+                    if (!client.IsConnected)
                     {
                         throw new Exception("Failed to Connect after 10 attempts.");
                     }
@@ -342,6 +360,7 @@ namespace cdrtool
                         {
                             Logger.Log(5, $"Uploaded {(uploaded / (double)ms.Length) * 100}% of the file.");
                         });
+                        Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
                     }
                     catch (Renci.SshNet.Common.SshException ex)
                     {
@@ -351,8 +370,6 @@ namespace cdrtool
                     Logger.Log(" SSH Disconnected");
                     client.Disconnect();
                 }
-
-                Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
             }
             catch (Exception exp)
             {
@@ -373,6 +390,7 @@ namespace cdrtool
                 using (var client = new SftpClient(host, port, username, password))
                 using (FileStream fs = new FileStream(fileToUpload, FileMode.Open))
                 {
+                    client.HostKeyReceived += CheckHostKey;
                     // Connect to the SFTP server
 
                     client.OperationTimeout = TimeSpan.FromSeconds(30);
@@ -393,6 +411,7 @@ namespace cdrtool
                         }
                     }
                     while (conn_count < 10 && ((!client.IsConnected)));
+                    if (!client.IsConnected) throw new Exception("Failed to Connect after 10 attempts.");
                     Logger.Log(" SSH Connected");
 
                     try
@@ -401,6 +420,7 @@ namespace cdrtool
                         {
                             Logger.Log(5, $"Uploaded {(uploaded / (double)fs.Length) * 100}% of the file.");
                         });
+                        Logger.Log(1, " uploaded: {0}", fileToUpload);
                     }
                     catch (Renci.SshNet.Common.SshException ex)
                     {
@@ -410,8 +430,6 @@ namespace cdrtool
                     // Disconnect from the SFTP server
                     client.Disconnect();
                 }
-
-                Logger.Log(1, " uploaded: {0}", fileToUpload);
             }
             catch (Exception exception)
             {

@@ -48,6 +48,8 @@ namespace cdrtool
 
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
             {
+                // Another name, such as a satellite resources assembly, is left to the runtime.
+                if (stream == null) return null;
                 byte[] assemblyData = new byte[stream.Length];
                 stream.Read(assemblyData, 0, assemblyData.Length);
                 // The assembly is loaded from a byte array, so the DLLs are never unpacked to disk
@@ -106,6 +108,7 @@ namespace cdrtool
         public static string ssh_host = "";
         public static string ssh_path = "." + Path.DirectorySeparatorChar;
         public static int ssh_port = 22;
+        public static string ssh_hostkey = "";
         public static bool sftp = false;
 
 
@@ -161,7 +164,7 @@ namespace cdrtool
                 Logger.Log("  login: -u user -p passwd");
                 Logger.Log("  time:  -begin 8 -end 20 -interval 60");
                 Logger.Log("  path:  -path " + ((Path.DirectorySeparatorChar.ToString() == "\\") ? "C:" : "") + "/directory/subdir");
-                Logger.Log("  sftp:  -sh sftp.server -su user -sp passwd -sport 22 -spath CustomPath");
+                Logger.Log("  sftp:  -sh sftp.server -su user -sp passwd -sport 22 -spath CustomPath -skey SHA256:fingerprint");
                 return;
             }
 
@@ -266,6 +269,7 @@ namespace cdrtool
                 ssh_pass = myargs.Single("sp");
                 if (myargs.Exists("sport")) ssh_port = int.Parse(myargs.Single("sport"));
                 if (myargs.Exists("spath")) ssh_path = myargs.Single("spath");
+                if (myargs.Exists("skey")) ssh_hostkey = myargs.Single("skey");
                 sftp = true;
                 Logger.Log(0, "Uploading files as {3} to server: {0}:{1}{4}{2}", ssh_host, ssh_port, ssh_path, ssh_user, Path.DirectorySeparatorChar);
             }
@@ -518,9 +522,10 @@ namespace cdrtool
                 {
                     nextTrigger = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, now.Kind);
                     // The modulo wraps the wait to the correct day. At 21:xx with begin 8 it is
-                    // (24 - 21 + 8) % 24 = 11 hours, giving 08:00 the next day. At 06:xx it is (24
-                    // - 6 + 8) % 24 = 2 hours, giving 08:00 the same day.
-                    nextTrigger += TimeSpan.FromHours((24 - now.Hour + begin)%24);
+                    // (23 - 21 + 8) % 24 + 1 = 11 hours, giving 08:00 the next day. At 06:xx it is
+                    // (23 - 6 + 8) % 24 + 1 = 2 hours, giving 08:00 the same day. At 08:xx it is 24
+                    // hours, as 08:00 today has passed.
+                    nextTrigger += TimeSpan.FromHours((23 - now.Hour + begin)%24 + 1);
                     Logger.Log(0, "Going to sleep until {0:00}h{1:00}", nextTrigger.Hour, nextTrigger.Minute);
                     // Reset this flag so we check one additional time per night.
                     checkPrevMonth = true;

@@ -13,5 +13,6 @@ install -d -o "$user" "/home/$user/upload"
 mkdir -p /run/sshd
 ssh-keygen -A >/dev/null
 pkill -f "sshd -p $port " || true
-/usr/sbin/sshd -p "$port" -o ListenAddress=127.0.0.1 -o PasswordAuthentication=yes
-echo "sshd on 127.0.0.1:$port, user $user"
+# One host key, whose fingerprint is the one to pass as -skey.
+/usr/sbin/sshd -p "$port" -o ListenAddress=127.0.0.1 -o PasswordAuthentication=yes -o HostKey=/etc/ssh/ssh_host_ed25519_key
+echo "sshd on 127.0.0.1:$port, user $user, -skey $(ssh-keygen -lf /etc/ssh/ssh_host_ed25519_key.pub | cut -d' ' -f2)"

@@ -85,6 +85,8 @@ namespace cdrtool.Tests
                 Assert.DoesNotContain("Error attempting to login", output);
                 Assert.Contains("ERROR: Invalid License File!", output);
             }
+            // A name that the exe does not embed is left to the runtime.
+            Assert.Null(cdrtool.CurrentDomain_AssemblyResolve(null, new ResolveEventArgs("CDRTool.resources")));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using Xunit;
 
 namespace cdrtool.Tests
@@ -74,25 +75,42 @@ namespace cdrtool.Tests
         [Fact]
         public void DownloadsReachTheSftpServer()
         {
-            // stubs/sshd.sh's defaults; the server runs on this machine, so its folder is read here.
+            // stubs/sshd.sh's defaults and host key; the server runs on this machine, so its folder
+            // and key are read here.
             string remote = "/home/cdrsftp/upload/";
             string history = PortalFixture.ThisMonth.AddMonths(-1).ToString("'CDR_'yyyy-MM'.csv'");
             File.Delete(remote + "CURRENT.csv");
             File.Delete(remote + history);
-            ProgramTests.Run("-sh", "127.0.0.1", "-sport", "2222", "-su", "cdrsftp", "-sp", "cdrsftp", "-spath", "upload");
+            byte[] key = Convert.FromBase64String(File.ReadAllText("/etc/ssh/ssh_host_ed25519_key.pub").Split(' ')[1]);
+            string fingerprint = "SHA256:" + Convert.ToBase64String(SHA256.Create().ComputeHash(key)).TrimEnd('=');
+            ProgramTests.Run("-sh", "127.0.0.1", "-sport", "2222", "-su", "cdrsftp", "-sp", "cdrsftp", "-spath", "upload", "-skey", fingerprint);
             string dir = PortalFixture.NewFolder();
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
             try
             {
                 Assert.True(cdrtool.sftp);
                 Assert.True(WebRoutines.GetMTDFile(dir, "CURRENT.csv", portal.Token, ref portal.Act, ref portal.Co, ref portal.Did, ref portal.Year, ref portal.Mtd, ref portal.Jar, null));
                 Assert.True(WebRoutines.GetCDRHistoryFile(dir, "", 1, portal.Token, ref portal.Act, ref portal.Co, ref portal.Did, ref portal.Year, ref portal.Mtd, ref portal.Jar, null));
+
+                // A folder that the server lacks fails the upload, which is then not logged as done.
+                cdrtool.ssh_path = "missing";
+                Console.SetOut(output);
+                Assert.True(WebRoutines.GetMTDFile(dir, "CURRENT.csv", portal.Token, ref portal.Act, ref portal.Co, ref portal.Did, ref portal.Year, ref portal.Mtd, ref portal.Jar, null));
             }
             finally
             {
+                Console.SetOut(console);
                 cdrtool.sftp = false;
             }
+            Assert.Contains("SSH upload Exception", output.ToString());
+            Assert.DoesNotContain("-- uploaded", output.ToString());
             Assert.Equal(File.ReadAllBytes(dir + "CURRENT.csv"), File.ReadAllBytes(remote + "CURRENT.csv"));
             Assert.Equal(File.ReadAllBytes(dir + history), File.ReadAllBytes(remote + history));
+
+            // A server whose key is not the -skey one is refused.
+            cdrtool.ssh_hostkey = "SHA256:" + fingerprint.Substring(8);
+            Assert.Null(SftpUploader.TrySftpConnectWithHardTimeout(SftpUploader.BuildConnectionInfo("127.0.0.1", 2222, "cdrsftp", "cdrsftp"), 1, 30));
         }
     }
 }
