@@ -63,7 +63,7 @@ namespace cdrtool
             // The handler has to be registered before Main2 is called, because Main2 is where
             // Newtonsoft.Json and the other embedded libraries are first used, and the runtime
             // resolves them when Main2 is compiled.
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
+            AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
             Main2(args);
         }
 
@@ -155,7 +155,7 @@ namespace cdrtool
 
             Arguments myargs = new Arguments(args);
 
-            System.Net.CookieContainer cookiejar = new System.Net.CookieContainer();
+            CookieContainer cookiejar = new CookieContainer();
 
             // At least one argument is needed, and -help or -h prints usage instead of running.
             if (!(myargs.Count >= 1 && !myargs.Exists("help")) || myargs.Exists("h"))
@@ -168,7 +168,7 @@ namespace cdrtool
                 return;
             }
 
-            System.Net.WebProxy proxyObject = null;            
+            WebProxy proxyObject = null;
 
             if (myargs.Exists("debug"))
             {
@@ -210,7 +210,7 @@ namespace cdrtool
             // End is checked before begin, and each test uses the other's newly parsed value. End
             // may be 24, while begin must be 0 to 23 and strictly less than end. For example,
             // -begin 20 -end 8 is rejected here.
-            if ((e > b) && (e > 00) && (e <= 24))
+            if ((e > b) && (e > 0) && (e <= 24))
             {
                 end = e;
             }
@@ -220,7 +220,7 @@ namespace cdrtool
                 return;
             }
 
-            if ((b < e) && (b >= 00) && (b < 24))
+            if ((b < e) && (b >= 0) && (b < 24))
             {
                 begin = b;
             }
@@ -305,7 +305,7 @@ namespace cdrtool
 
                 // The end hour is inclusive. With end 20, runs still start up to 20:59. In single
                 // shot mode the hours are ignored.
-                if (interval == 00 || (now.Hour >= begin && now.Hour <= end))
+                if (interval == 0 || (now.Hour >= begin && now.Hour <= end))
                 {
                     bool LoggedIn = false;
                     // Tries is raised before each attempt and the loop continues while tries <=
@@ -323,7 +323,7 @@ namespace cdrtool
                                 Logger.Log(1, "  retrying {0}", tries);
                             }
                         }
-                        catch (Exception thrown)
+                        catch (Exception)
                         {
                             Logger.Log("Error attempting to login to SIP Portal website");
                             if (!LoggedIn)
@@ -396,9 +396,8 @@ namespace cdrtool
                                 tries++;
                             }
                         }
-                        catch (Exception thrown)
+                        catch (Exception ex)
                         {
-                            Exception ex = thrown;
                             Logger.Log("Error navigating SIP Portal");
                             Logger.Log(5, ex.Message);
                             if (!gotParams)
@@ -432,9 +431,8 @@ namespace cdrtool
                                 tries++;
                             }
                         }
-                        catch (Exception thrown)
+                        catch (Exception ex)
                         {
-                            Exception ex = thrown;
                             Logger.Log("Error attempting to download MTD File.");
                             Logger.Log(5, ex.Message);
                             if (!gotMTDFile)
@@ -476,9 +474,8 @@ namespace cdrtool
                                 tries++;
                             }
                         }
-                        catch (Exception thrown)
+                        catch (Exception ex)
                         {
-                            Exception ex = thrown;
                             Logger.Log("Error attempting to download History File.");
                             Logger.Log(5, ex.Message);
                             if (!gotCDRHistoryFile)
@@ -506,7 +503,7 @@ namespace cdrtool
                         Logger.Log(0, "Completed CDR processing.");
                     }
 
-                    bool LoggedOut = WebRoutines.Logout(token, ref cookiejar, ref proxyObject);
+                    WebRoutines.Logout(token, ref cookiejar, ref proxyObject);
                 }
 
                 now = DateTime.Now;
@@ -539,7 +536,7 @@ namespace cdrtool
                     token = "";
                     // The extra half second makes the thread wake just after the trigger time
                     // rather than just before it.
-                    System.Threading.Thread.Sleep(nextTrigger - now + TimeSpan.FromSeconds(0.5));
+                    Thread.Sleep(nextTrigger - now + TimeSpan.FromSeconds(0.5));
                 }
             } while ((licensed || checkPrevMonth) && interval > 0);
 
