@@ -20,7 +20,7 @@ namespace cdrtool
             var client = new SftpClient(host, port, username, password);
             client.HostKeyReceived += CheckHostKey;
 
-            // CRITICAL: Set both keepalive and timeouts
+            // Set both keepalive and timeouts
             client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(15);
             client.OperationTimeout = TimeSpan.FromSeconds(30);
             client.KeepAliveInterval = TimeSpan.FromSeconds(10);
@@ -179,7 +179,7 @@ namespace cdrtool
                     client = TrySftpConnectWithHardTimeout(connectionInfo, maxAttempts: max_attempts, timeoutSeconds: connect_timeout_seconds);
                 }
 
-                catch (Renci.SshNet.Common.SshConnectionException ex)
+                catch (SshConnectionException ex)
                 {
                     // Connect errors are swallowed inside TrySftpConnectWithHardTimeout, so a null
                     // client is the usual failure signal.
@@ -188,7 +188,7 @@ namespace cdrtool
 
                 if (client == null)
                 {
-                    Logger.Log(1, $"  null connection exception.  Transfer failed.");
+                    Logger.Log(1, "  null connection exception.  Transfer failed.");
                     return;
                 }
 
@@ -203,7 +203,7 @@ namespace cdrtool
                     // 500 000 bytes logs 2441KB.
                     Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
                 }
-                catch (Renci.SshNet.Common.SshException ex)
+                catch (SshException ex)
                 {
                     Logger.Log(0, " SSH upload Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
                 }
@@ -239,7 +239,7 @@ namespace cdrtool
                         {
                             client.Connect();
                         }
-                        catch (Renci.SshNet.Common.SshConnectionException ex)
+                        catch (SshConnectionException ex)
                         {
                             Logger.Log(1, "  connection exception ({0}) : {1}", attempt, ex.Message);
                         }
@@ -273,7 +273,7 @@ namespace cdrtool
                                 Logger.Log(5, $"Uploaded {(uploaded / (double)ms.Length) * 100}% of the file.");
                             });
                         }
-                        catch (Renci.SshNet.Common.SshException ex)
+                        catch (SshException ex)
                         {
                             Logger.Log(0, " SSH upload Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
                             throw;
@@ -318,17 +318,11 @@ namespace cdrtool
                 using (var client = new SftpClient(host, port, username, password))
                 {
                     client.HostKeyReceived += CheckHostKey;
-                    // -------------------------
-                    // Timeout configuration ONLY
-                    // -------------------------
                     client.OperationTimeout = TimeSpan.FromSeconds(30);
                     client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(30);
 
                     int connectionCount = 0;
 
-                    // -------------------------
-                    // Retry logic ONLY
-                    // -------------------------
                     do
                     {
                         connectionCount++;
@@ -336,10 +330,10 @@ namespace cdrtool
                         {
                             client.Connect();
                         }
-                        catch (Renci.SshNet.Common.SshConnectionException ex)
+                        catch (SshConnectionException ex)
                         {
                             Logger.Log(1, "  retrying ({0}) : {1}", connectionCount, ex.Message);
-                            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
+                            Thread.Sleep(TimeSpan.FromSeconds(5));
                         }
                     } while (connectionCount < 10 && !client.IsConnected);
 
@@ -350,10 +344,6 @@ namespace cdrtool
 
                     Logger.Log(" SSH Connected");
 
-                    // -------------------------
-                    // UploadFile ONLY
-                    // (catch SSH exception)
-                    // -------------------------
                     try
                     {
                         client.UploadFile(ms, filename, delegate (ulong uploaded)
@@ -362,7 +352,7 @@ namespace cdrtool
                         });
                         Logger.Log(1, "  -- uploaded: {0} ({3}KB) to {1}:{2}", filename, host, port, ms.Length / 1024);
                     }
-                    catch (Renci.SshNet.Common.SshException ex)
+                    catch (SshException ex)
                     {
                         Logger.Log(0, " SSH upload Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
                     }
@@ -404,10 +394,10 @@ namespace cdrtool
                             conn_count++;
                             client.Connect();
                         }
-                        catch (Renci.SshNet.Common.SshConnectionException ex)
+                        catch (SshConnectionException ex)
                         {
                             Logger.Log(1, "  retrying in 5s ({0}) : {1}", conn_count, ex.Message);
-                            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
+                            Thread.Sleep(TimeSpan.FromSeconds(5));
                         }
                     }
                     while (conn_count < 10 && ((!client.IsConnected)));
@@ -422,7 +412,7 @@ namespace cdrtool
                         });
                         Logger.Log(1, " uploaded: {0}", fileToUpload);
                     }
-                    catch (Renci.SshNet.Common.SshException ex)
+                    catch (SshException ex)
                     {
                         Logger.Log(0, " SSH Exception {0}:{1}", ex.Message, ex.InnerException?.Message);
                     }
