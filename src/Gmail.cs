@@ -81,8 +81,8 @@ namespace cdrtool
                     {
                         // The greedy .+ makes the group the last six digits in the snippet, e.g.
                         // "Your Portal code 123456" gives 123456.
-                        System.Text.RegularExpressions.Regex word = new Regex(".*Your Portal.+([0-9]{6})");
-                        Match m = word.Match(message.Snippet);
+                        Regex codePattern = new Regex(".*Your Portal.+([0-9]{6})");
+                        Match m = codePattern.Match(message.Snippet);
                         if (m.Success)
                         {
                             Group g = m.Groups[1];
